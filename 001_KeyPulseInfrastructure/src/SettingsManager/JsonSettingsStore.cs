@@ -1,0 +1,10 @@
+using System.Text.Json;
+using KeyPulse.Core.Settings;
+
+namespace KeyPulse.Infrastructure.SettingsManager; public sealed class JsonSettingsStore : ISettingsStore { private readonly string path; private readonly SemaphoreSlim gate=new(1,1); private static readonly JsonSerializerOptions Options=new(){WriteIndented=true}; public JsonSettingsStore(string path){this.path=path;} public string? RecoveryNotice{get;private set;} public async Task<AppSettings> LoadAsync(CancellationToken cancellationToken=default){await gate.WaitAsync(cancellationToken);try{if(!File.Exists(path))return new(); try{await using var stream=File.OpenRead(path); var value=await JsonSerializer.DeserializeAsync<AppSettings>(stream,Options,cancellationToken)??throw new JsonException("Empty settings"); if(value.Version!=1) throw new InvalidDataException("Settings are from an unsupported version. They have not been overwritten.");return value.Normalize();}catch(JsonException){File.Move(path,path+".corrupt-"+Guid.NewGuid().ToString("N")); RecoveryNotice="Unreadable settings were preserved in a .corrupt backup. Defaults have been loaded.";return new();}}finally{gate.Release();}}
+/// <summary>
+/// The JSON is written and flushed to disk in a .tmp file first, so a failed or cancelled save
+/// leaves the current file untouched. File.Replace then swaps it in and keeps the previous file as
+/// .bak. Replace needs an existing target, so the first save moves instead.
+/// </summary>
+public async Task SaveAsync(AppSettings settings,CancellationToken cancellationToken=default){await gate.WaitAsync(cancellationToken);var temporary=path+".tmp"; try{Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!); await using(var stream=new FileStream(temporary,FileMode.Create,FileAccess.Write,FileShare.None,4096,true)){await JsonSerializer.SerializeAsync(stream,settings.Normalize(),Options,cancellationToken);await stream.FlushAsync(cancellationToken);stream.Flush(true);} if(File.Exists(path))File.Replace(temporary,path,path+".bak");else File.Move(temporary,path);}finally{if(File.Exists(temporary))File.Delete(temporary);gate.Release();}}}
