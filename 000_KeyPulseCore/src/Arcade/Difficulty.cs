@@ -1,0 +1,8 @@
+namespace KeyPulse.Core.Arcade;
+
+public enum Difficulty
+{
+    Easy,
+    Normal,
+    Hard
+}
