@@ -148,7 +148,7 @@ public sealed class PreferencesEditor : UserControl
         }
     }
 
-    private static void Check(Panel parent, string label, string path)
+    internal static void Check(Panel parent, string label, string path)
     {
         CheckBox box = new() { Content = label };
         box.SetBinding(CheckBox.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
