@@ -148,7 +148,7 @@ public sealed class InvadersEngineTests
         var first = game.Targets[0];
         while (game.Targets.Contains(first)) game.Tick(.1);
 
-        Assert.InRange(first.Y, InvadersEngine.Line, InvadersEngine.Line + 10);
+        Assert.InRange(first.Y, 475, 485);
         Assert.Equal(2, game.Lives);
         Assert.Equal(1, game.Result(false).Escaped);
 

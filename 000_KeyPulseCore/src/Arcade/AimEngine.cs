@@ -19,7 +19,7 @@ public sealed class AimTarget
 /// </summary>
 public sealed class AimEngine
 {
-    public const double Width = 1000, Height = 500;
+    private const double Width = 1000, Height = 500;
     private const int EnduranceLives = 3, MaximumTargets = 3;
     private const double Amplitude = 60;
     public static string[] Modes { get; } = ["Classic", "Moving Targets", "Endurance"];

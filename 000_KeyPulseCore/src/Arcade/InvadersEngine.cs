@@ -17,7 +17,7 @@ public sealed class InvaderTarget
 /// </summary>
 public sealed class InvadersEngine
 {
-    public const double Line = 475;
+    private const double Line = 475;
     private const int StartingLives = 3, MaximumWeight = 5;
     private const double WaveSeconds = 20;
     private static readonly string[] Words =
