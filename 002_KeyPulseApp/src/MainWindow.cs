@@ -155,8 +155,9 @@ public sealed class MainWindow : Window
                 maximizePressed = false;
                 handled = true;
                 // WM_LBUTTONUP carries client coordinates in device pixels.
-                var client = HwndSource.FromHwnd(hwnd).CompositionTarget.TransformFromDevice.Transform(ScreenPoint(lParam));
-                if (message == WM_NCLBUTTONUP ? wParam == HTMAXBUTTON : Inside(MaxButton, TranslatePoint(client, MaxButton))) ToggleMaximize();
+                if (message == WM_NCLBUTTONUP ? wParam == HTMAXBUTTON
+                    : Inside(MaxButton, TranslatePoint(HwndSource.FromHwnd(hwnd).CompositionTarget.TransformFromDevice.Transform(ScreenPoint(lParam)), MaxButton)))
+                    ToggleMaximize();
                 return 0;
             case WM_NCLBUTTONDBLCLK when wParam == HTCAPTION:
                 handled = true;

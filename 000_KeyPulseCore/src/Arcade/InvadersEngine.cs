@@ -69,7 +69,7 @@ public sealed class InvadersEngine
     public double Accuracy => Correct + errors == 0 ? 0 : Correct * 100.0 / (Correct + errors);
     public bool Finished => Lives <= 0 || (!Endurance && elapsed >= rules.GameSeconds);
     private bool Endurance => mode == "Endurance";
-    /// <summary>Each wave falls and spawns 15% faster than the one before.</summary>
+    /// <summary>Each wave adds 15% of the first wave's pace to falling and spawning.</summary>
     private double Pace => 1 + .15 * (Wave - 1);
 
     public bool Type(char c)
