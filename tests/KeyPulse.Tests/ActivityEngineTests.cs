@@ -215,6 +215,18 @@ public sealed class ActivityEngineTests
     }
 
     [Fact]
+    public void RemoveBeforeDropsOnlyTheDaysBeforeTheCutoff()
+    {
+        var engine = Engine();
+        var cutoff = DateOnly.FromDateTime(Observed);
+        for (var day = -2; day <= 1; day++) engine.Key(65 + day, true, 10 + day, Observed.AddDays(day));
+
+        engine.RemoveBefore(cutoff);
+
+        Assert.Equal([cutoff, cutoff.AddDays(1)], engine.Snapshot().Select(x => x.Day).Order());
+    }
+
+    [Fact]
     public void SnapshotIsACopyThatLaterEventsDoNotChange()
     {
         var engine = Engine();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using KeyPulse.Core.Statistics;
 using KeyPulse.Infrastructure.DataStorage;
 
@@ -69,5 +70,26 @@ public sealed class ActivityStoreTests : IDisposable
         Assert.Empty(await store.ReadAsync(Day.AddDays(-9), Day));
         Assert.Empty(await store.GamesAsync());
         Assert.Equal("ok", await store.IntegrityAsync());
+    }
+
+    [Fact]
+    public async Task RetentionUnderTheThaiCalendarKeepsTodaysDailySums()
+    {
+        var store = await OpenAsync();
+        var statistics = new SqliteStatisticsStore(folder.File("keypulse.db"));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            await statistics.AddBatchAsync([new(Day.AddDays(-40), "Default", 1, 0, 0, 0, 0, 0, 0), new(Day, "Default", 2, 0, 0, 0, 0, 0, 0)]);
+
+            await store.MaintainAsync(Day.AddDays(-30));
+
+            Assert.Equal([(Day, 2L)], (await statistics.ReadAsync(Day.AddDays(-60), Day)).Select(x => (x.Day, x.KeyPresses)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

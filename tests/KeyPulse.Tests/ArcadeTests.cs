@@ -152,16 +152,18 @@ public sealed class InvadersEngineTests
         Assert.Equal(2, game.Lives);
         Assert.Equal(1, game.Result(false).Escaped);
 
-        var timed = Engine(rules: Rules with { GameSeconds = 15 });
-        var endurance = Engine("Endurance", rules: Rules with { GameSeconds = 15 });
-        for (var step = 0; step < 160; step++)
+        var timed = Engine(rules: Rules with { GameSeconds = 40 });
+        var endurance = Engine("Endurance", rules: Rules with { GameSeconds = 40 });
+        for (var step = 0; step < 410; step++)
         {
             timed.Tick(.1);
             endurance.Tick(.1);
-            foreach (var target in endurance.Targets.ToArray())
-                foreach (var c in target.Text) endurance.Type(c);
+            foreach (var run in new[] { timed, endurance })
+                foreach (var target in run.Targets.ToArray())
+                    foreach (var c in target.Text) run.Type(c);
         }
         Assert.True(timed.Finished);
+        Assert.Equal((3, 2), (timed.Lives, timed.Result(true).Wave));
         Assert.False(endurance.Finished);
         Assert.Equal(3, endurance.Lives);
 

@@ -62,7 +62,8 @@ public sealed class InvadersEngine
 
     public IReadOnlyList<InvaderTarget> Targets => targets;
     public double Remaining => Endurance ? double.PositiveInfinity : Math.Max(0, rules.GameSeconds - elapsed);
-    public int Wave => 1 + (int)(elapsed / WaveSeconds);
+    /// <summary>A timed run reports the last wave it played, also once its clock has run out.</summary>
+    public int Wave => Math.Min(1 + (int)(elapsed / WaveSeconds), Endurance ? int.MaxValue : (int)Math.Ceiling(rules.GameSeconds / WaveSeconds));
     public int Lives { get; private set; } = StartingLives;
     public int Correct { get; private set; }
     public long Score { get; private set; }

@@ -149,6 +149,15 @@ public sealed class ActivityEngine
         }
     }
 
+    /// <summary>Drops the buckets of days before the cutoff, so retention is not undone by the next flush.</summary>
+    public void RemoveBefore(DateOnly cutoff)
+    {
+        lock (gate)
+        {
+            foreach (var key in buckets.Keys.Where(key => key.Day < cutoff).ToList()) buckets.Remove(key);
+        }
+    }
+
     public void Clear()
     {
         lock (gate)

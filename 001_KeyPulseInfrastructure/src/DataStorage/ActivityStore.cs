@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using System.Globalization;
 using System.Text.Json;
 using KeyPulse.Core.Statistics;
 
@@ -20,20 +21,20 @@ cmd.CommandText="CREATE TABLE IF NOT EXISTS activity_snapshots(session TEXT NOT 
 /// A stored snapshot is replaced only by a higher revision, so stale or repeated saves never roll
 /// data back. The whole list commits, or none of it does.
 /// </summary>
-public Task SaveAsync(IReadOnlyList<ActivitySnapshot> snapshots)=>Run(c=>{using var t=c.BeginTransaction();foreach(var s in snapshots){using var cmd=c.CreateCommand();cmd.Transaction=t;cmd.CommandText="INSERT INTO activity_snapshots VALUES($s,$d,$p,$r,$j) ON CONFLICT(session,day,profile) DO UPDATE SET revision=excluded.revision,payload=excluded.payload WHERE excluded.revision>activity_snapshots.revision";cmd.Parameters.AddWithValue("$s",s.Session);cmd.Parameters.AddWithValue("$d",s.Day.ToString("yyyy-MM-dd"));cmd.Parameters.AddWithValue("$p",s.Profile);cmd.Parameters.AddWithValue("$r",s.Revision);cmd.Parameters.AddWithValue("$j",JsonSerializer.Serialize(s.Totals));cmd.ExecuteNonQuery();}t.Commit();return true;});
+public Task SaveAsync(IReadOnlyList<ActivitySnapshot> snapshots)=>Run(c=>{using var t=c.BeginTransaction();foreach(var s in snapshots){using var cmd=c.CreateCommand();cmd.Transaction=t;cmd.CommandText="INSERT INTO activity_snapshots VALUES($s,$d,$p,$r,$j) ON CONFLICT(session,day,profile) DO UPDATE SET revision=excluded.revision,payload=excluded.payload WHERE excluded.revision>activity_snapshots.revision";cmd.Parameters.AddWithValue("$s",s.Session);cmd.Parameters.AddWithValue("$d",s.Day.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture));cmd.Parameters.AddWithValue("$p",s.Profile);cmd.Parameters.AddWithValue("$r",s.Revision);cmd.Parameters.AddWithValue("$j",JsonSerializer.Serialize(s.Totals));cmd.ExecuteNonQuery();}t.Commit();return true;});
 /// <summary>
 /// BETWEEN includes both ends. Comparing the day text works because yyyy-MM-dd sorts in date order.
 /// </summary>
-public Task<IReadOnlyList<ActivitySnapshot>> ReadAsync(DateOnly from,DateOnly to)=>Run(c=>{using var cmd=c.CreateCommand();cmd.CommandText="SELECT session,day,profile,revision,payload FROM activity_snapshots WHERE day BETWEEN $f AND $t";cmd.Parameters.AddWithValue("$f",from.ToString("yyyy-MM-dd"));cmd.Parameters.AddWithValue("$t",to.ToString("yyyy-MM-dd"));using var r=cmd.ExecuteReader();var list=new List<ActivitySnapshot>();while(r.Read())list.Add(new(r.GetString(0),DateOnly.ParseExact(r.GetString(1),"yyyy-MM-dd"),r.GetString(2),r.GetInt64(3),JsonSerializer.Deserialize<ActivityTotals>(r.GetString(4))??new()));return (IReadOnlyList<ActivitySnapshot>)list;});
+public Task<IReadOnlyList<ActivitySnapshot>> ReadAsync(DateOnly from,DateOnly to)=>Run(c=>{using var cmd=c.CreateCommand();cmd.CommandText="SELECT session,day,profile,revision,payload FROM activity_snapshots WHERE day BETWEEN $f AND $t";cmd.Parameters.AddWithValue("$f",from.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture));cmd.Parameters.AddWithValue("$t",to.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture));using var r=cmd.ExecuteReader();var list=new List<ActivitySnapshot>();while(r.Read())list.Add(new(r.GetString(0),DateOnly.ParseExact(r.GetString(1),"yyyy-MM-dd",CultureInfo.InvariantCulture),r.GetString(2),r.GetInt64(3),JsonSerializer.Deserialize<ActivityTotals>(r.GetString(4))??new()));return (IReadOnlyList<ActivitySnapshot>)list;});
 /// <summary>
 /// A result whose id already exists is dropped, and the first one stays.
 /// </summary>
-public Task SaveGameAsync(GameResult result)=>Run(c=>{using var cmd=c.CreateCommand();cmd.CommandText="INSERT OR IGNORE INTO arcade_results VALUES($i,$d,$g,$j)";cmd.Parameters.AddWithValue("$i",result.Id);cmd.Parameters.AddWithValue("$d",result.Day.ToString("yyyy-MM-dd"));cmd.Parameters.AddWithValue("$g",result.Game);cmd.Parameters.AddWithValue("$j",JsonSerializer.Serialize(result));cmd.ExecuteNonQuery();return true;});
+public Task SaveGameAsync(GameResult result)=>Run(c=>{using var cmd=c.CreateCommand();cmd.CommandText="INSERT OR IGNORE INTO arcade_results VALUES($i,$d,$g,$j)";cmd.Parameters.AddWithValue("$i",result.Id);cmd.Parameters.AddWithValue("$d",result.Day.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture));cmd.Parameters.AddWithValue("$g",result.Game);cmd.Parameters.AddWithValue("$j",JsonSerializer.Serialize(result));cmd.ExecuteNonQuery();return true;});
 public Task<IReadOnlyList<GameResult>> GamesAsync()=>Run(c=>{using var cmd=c.CreateCommand();cmd.CommandText="SELECT payload FROM arcade_results ORDER BY day DESC,rowid DESC";using var r=cmd.ExecuteReader();var list=new List<GameResult>();while(r.Read())if(JsonSerializer.Deserialize<GameResult>(r.GetString(0)) is{}g)list.Add(g);return (IReadOnlyList<GameResult>)list;});
 /// <summary>
 /// Rows strictly before the cutoff are deleted, and the cutoff day is kept.
 /// </summary>
-public Task MaintainAsync(DateOnly cutoff)=>Run(c=>{using var t=c.BeginTransaction();using var cmd=c.CreateCommand();cmd.Transaction=t;cmd.CommandText="DELETE FROM activity_snapshots WHERE day<$d; DELETE FROM arcade_results WHERE day<$d; DELETE FROM daily_activity WHERE day<$d;";cmd.Parameters.AddWithValue("$d",cutoff.ToString("yyyy-MM-dd"));cmd.ExecuteNonQuery();t.Commit();using var m=c.CreateCommand();m.CommandText="PRAGMA optimize; PRAGMA wal_checkpoint(TRUNCATE);";m.ExecuteNonQuery();return true;});
+public Task MaintainAsync(DateOnly cutoff)=>Run(c=>{using var t=c.BeginTransaction();using var cmd=c.CreateCommand();cmd.Transaction=t;cmd.CommandText="DELETE FROM activity_snapshots WHERE day<$d; DELETE FROM arcade_results WHERE day<$d; DELETE FROM daily_activity WHERE day<$d;";cmd.Parameters.AddWithValue("$d",cutoff.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture));cmd.ExecuteNonQuery();t.Commit();using var m=c.CreateCommand();m.CommandText="PRAGMA optimize; PRAGMA wal_checkpoint(TRUNCATE);";m.ExecuteNonQuery();return true;});
 /// <summary>
 /// VACUUM cannot run inside a transaction, so it follows the commit.
 /// </summary>
