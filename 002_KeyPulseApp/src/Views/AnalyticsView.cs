@@ -131,9 +131,9 @@ public sealed class AnalyticsView : UserControl
         try
         {
             var dates = Dates();
-            // An end date before the start shows a hint and skips the read. lastRender is left as
-            // it was.
-            if (dates.to < dates.from) { body.Children.Clear(); body.Children.Add(Label("Choose an end date on or after the start date.")); return; }
+            // An end date before the start shows a hint and skips the read. Both keys are cleared,
+            // so a valid range chosen next is drawn again in place of the hint.
+            if (dates.to < dates.from) { lastRender = dashboardLayoutKey = null; body.Children.Clear(); body.Children.Add(Label("Choose an end date on or after the start date.")); return; }
             from.Visibility = to.Visibility = range.SelectedItem?.ToString() == "Custom" ? Visibility.Visible : Visibility.Collapsed;
             // Cache key for the last rendered state. Engine.Revision makes new activity data count
             // as a change, and the settings hash covers layout and option edits. Width is not part
@@ -152,8 +152,8 @@ public sealed class AnalyticsView : UserControl
             var selection = profile.SelectedItem?.ToString() ?? "All profiles";
             // ItemsSource is replaced only when the profile list really changes, since replacing
             // it raises SelectionChanged. The earlier choice is kept if it still exists; otherwise
-            // the list falls back to All profiles.
-            if (!profiles.SequenceEqual(profile.Items.Cast<string>())) { profile.ItemsSource = profiles; profile.SelectedItem = profiles.Contains(selection) ? selection : "All profiles"; }
+            // the list and the rows below fall back to All profiles.
+            if (!profiles.SequenceEqual(profile.Items.Cast<string>())) { profile.ItemsSource = profiles; profile.SelectedItem = selection = profiles.Contains(selection) ? selection : "All profiles"; }
             var rows = snapshots.Where(x => selection == "All profiles" || x.Profile == selection).ToArray();
             var totals = new ActivityTotals(); foreach (var x in rows) totals.Add(x.Totals);
             var layoutKey = $"{page.Shell.Settings.GetHashCode()}|{ActualWidth:F0}";
