@@ -16,21 +16,21 @@ public sealed class PreferencesEditor : UserControl
 {
     public PreferencesEditor()
     {
-        StackPanel shell = new();
-        Content = shell;
+        StackPanel root = new();
+        Content = root;
 
-        StackPanel general = new();
-        general.Children.Add(AnalyticsView.Label("Privacy, profiles & retention", 21, "TextBrush"));
-        Check(general, "Optional per-application active time (executable names only)", "ApplicationUsage");
-        Check(general, "Include arcade inputs in background totals", "IncludeArcade");
-        Check(general, "Measure aggregate key-hold durations", "Options.HoldDurations");
-        Check(general, "Ignore software-injected input", "Options.IgnoreInjected");
-        Field(general, "Exclude executable names (semicolon separated, e.g. passwordmanager.exe)", "Options.ExcludedApps");
-        Field(general, "Default profile name", "Options.Profile");
-        Field(general, "Profiles: Profile|process.exe|keyboard,mouse,heatmap,apps (third field optional)", "Options.ProfileRules", true);
-        Field(general, "Idle timeout (10–600 seconds)", "Options.IdleSeconds");
-        Field(general, "Retention (7–3650 days)", "RetentionDays");
-        shell.Children.Add(Section(general));
+        StackPanel privacy = new();
+        privacy.Children.Add(AnalyticsView.Label("Privacy, profiles & retention", 21, "TextBrush"));
+        Check(privacy, "Optional per-application active time (executable names only)", "ApplicationUsage");
+        Check(privacy, "Include arcade inputs in background totals", "IncludeArcade");
+        Check(privacy, "Measure aggregate key-hold durations", "Options.HoldDurations");
+        Check(privacy, "Ignore software-injected input", "Options.IgnoreInjected");
+        Field(privacy, "Exclude executable names (semicolon separated, e.g. passwordmanager.exe)", "Options.ExcludedApps");
+        Field(privacy, "Default profile name", "Options.Profile");
+        Field(privacy, "Profiles: Profile|process.exe|keyboard,mouse,heatmap,apps (third field optional)", "Options.ProfileRules", true);
+        Field(privacy, "Idle timeout (10–600 seconds)", "Options.IdleSeconds");
+        Field(privacy, "Retention (7–3650 days)", "RetentionDays");
+        root.Children.Add(Section(privacy));
 
         StackPanel heatmap = new();
         heatmap.Children.Add(AnalyticsView.Label("Heatmaps & interface", 21, "TextBrush"));
@@ -44,7 +44,7 @@ public sealed class PreferencesEditor : UserControl
         Field(heatmap, "Custom accent (#RRGGBB, or Mint / Blue / Violet)", "Accent");
         Field(heatmap, "Custom panel color (#RRGGBB, blank = theme default)", "Options.SurfaceColor");
         Field(heatmap, "Interface scale (0.8–1.5)", "Options.UiScale");
-        shell.Children.Add(Section(heatmap));
+        root.Children.Add(Section(heatmap));
 
         StackPanel arcade = new();
         arcade.Children.Add(AnalyticsView.Label("Arcade preferences", 21, "TextBrush"));
@@ -56,17 +56,17 @@ public sealed class PreferencesEditor : UserControl
         Field(arcade, "Target / invader color (#RRGGBB)", "Options.GameColor");
         Check(arcade, "Play optional game sound effects", "Options.Sound");
         Field(arcade, "Sound volume (0–1)", "Options.Volume");
-        shell.Children.Add(Section(arcade));
+        root.Children.Add(Section(arcade));
 
-        StackPanel gene = new();
-        gene.Children.Add(AnalyticsView.Label("Desktop behavior", 21, "TextBrush"));
-        Check(gene, "Start KeyPulse when I sign in to Windows", "Options.StartWithWindows");
-        shell.Children.Add(Section(gene));
+        StackPanel desktop = new();
+        desktop.Children.Add(AnalyticsView.Label("Desktop behavior", 21, "TextBrush"));
+        Check(desktop, "Start KeyPulse when I sign in to Windows", "Options.StartWithWindows");
+        root.Children.Add(Section(desktop));
 
-        StackPanel Dash = new();
-        Dash.Children.Add(AnalyticsView.Label("Dashboard layout", 21, "TextBrush"));
-        Field(Dash, "Widgets in order: Keys, Clicks, Travel, Activity, Keyboard, Records, Arcade; :1 narrow / :2 wide", "Options.DashboardLayout", true);
-        shell.Children.Add(Section(Dash));
+        StackPanel dashboard = new();
+        dashboard.Children.Add(AnalyticsView.Label("Dashboard layout", 21, "TextBrush"));
+        Field(dashboard, "Widgets in order: Keys, Clicks, Travel, Activity, Keyboard, Records, Arcade; :1 narrow / :2 wide", "Options.DashboardLayout", true);
+        root.Children.Add(Section(dashboard));
 
         StackPanel data = new();
         data.Children.Add(AnalyticsView.Label("Data management", 21, "TextBrush"));
@@ -78,7 +78,7 @@ public sealed class PreferencesEditor : UserControl
             button.Click += async (_, _) => await Manage(action);
             data.Children.Add(button);
         }
-        shell.Children.Add(Section(data));
+        root.Children.Add(Section(data));
     }
 
     /// <summary>
@@ -154,7 +154,6 @@ public sealed class PreferencesEditor : UserControl
         box.SetBinding(CheckBox.IsCheckedProperty, new Binding(path) { Mode = BindingMode.TwoWay });
         parent.Children.Add(box);
     }
-    // Текстовые поля
     private static void Field(Panel parent, string label, string path, bool multiline = false)
     {
         parent.Children.Add(AnalyticsView.Label(label, 12, "MutedBrush"));
@@ -170,7 +169,6 @@ public sealed class PreferencesEditor : UserControl
         box.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus, ValidatesOnExceptions = true });
         parent.Children.Add(box);
     }
-    // Выбор чего-либо
     private static void Choice(Panel parent, string label, string path, string[] choices)
     {
         parent.Children.Add(AnalyticsView.Label(label, 12, "MutedBrush"));
