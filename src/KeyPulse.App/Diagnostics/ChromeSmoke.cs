@@ -58,8 +58,8 @@ static class ChromeSmoke
             Require(Equals(window.MaxButton.Content, maximized ? "\uE923" : "\uE922"), "Caption glyph mismatch");
         }
         checks.Add("Five native maximize-button press/release cycles and matching restore/maximize glyphs");
-        var double_point = window.CaptionBar.PointToScreen(new Point(240, 18));
-        SendMessage(hwnd, WM_NCLBUTTONDBLCLK, HTCAPTION, LParam(double_point));
+        var captionPoint = window.CaptionBar.PointToScreen(new Point(240, 18));
+        SendMessage(hwnd, WM_NCLBUTTONDBLCLK, HTCAPTION, LParam(captionPoint));
         await Task.Delay(180);
         Require(window.WindowState == WindowState.Maximized, "Caption double-click did not maximize");
         Require(AutomationProperties.GetName(window.MaxButton) == "Restore", "Restore accessible name missing");

@@ -266,7 +266,7 @@ public sealed class AnalyticsView : UserControl
                 // suffix. It is removed and put back at the target's index. Nothing is saved when
                 // either name is missing or both are the same tile. Errors are reported, not
                 // thrown from the async handler.
-                card.Drop += async (_, e2) => { if (!e2.Data.GetDataPresent("DashboardTile")) return; var source = (string?)e2.Data.GetData("DashboardTile"); var list = page.Shell.Settings.Options.DashboardLayout.Split(',').ToList(); var from = list.FindIndex(x => x.Split(':')[0] == source); var to = list.FindIndex(x => x.Split(':')[0] == name); if (from >= 0 && to >= 0 && from != to) { var item = list[from]; list.RemoveAt(from); list.Insert(to, item); try { await page.Shell.SaveDashboardAsync(string.Join(',', list)); } catch (Exception ex) { page.Shell.ReportError(ex); } } };
+                card.Drop += async (_, e) => { if (!e.Data.GetDataPresent("DashboardTile")) return; var source = (string?)e.Data.GetData("DashboardTile"); var list = page.Shell.Settings.Options.DashboardLayout.Split(',').ToList(); var from = list.FindIndex(x => x.Split(':')[0] == source); var to = list.FindIndex(x => x.Split(':')[0] == name); if (from >= 0 && to >= 0 && from != to) { var item = list[from]; list.RemoveAt(from); list.Insert(to, item); try { await page.Shell.SaveDashboardAsync(string.Join(',', list)); } catch (Exception ex) { page.Shell.ReportError(ex); } } };
                 var resizer = new System.Windows.Controls.Primitives.Thumb { Width = 24, Height = 12, HorizontalAlignment = HorizontalAlignment.Right, Cursor = Cursors.SizeWE, ToolTip = "Drag to resize this widget" };
                 var resizerFace = new FrameworkElementFactory(typeof(Border));
                 resizerFace.SetResourceReference(Border.BackgroundProperty, "BorderBrush");
@@ -274,7 +274,7 @@ public sealed class AnalyticsView : UserControl
                 resizer.Template = new ControlTemplate(typeof(System.Windows.Controls.Primitives.Thumb)) { VisualTree = resizerFace };
                 // Width stays between 280 and the view width minus 20. It never goes below 280,
                 // even when the view is narrower.
-                resizer.DragDelta += (_, e3) => card.Width = Math.Clamp(card.Width + e3.HorizontalChange, 280, Math.Max(280, ActualWidth - 20));
+                resizer.DragDelta += (_, e) => card.Width = Math.Clamp(card.Width + e.HorizontalChange, 280, Math.Max(280, ActualWidth - 20));
                 // Only a wide or narrow flag is saved, not the pixel width. Over 450 px becomes
                 // ":2", anything else ":1"; other entries pass through unchanged.
                 resizer.DragCompleted += async (_, _) => { var entries = page.Shell.Settings.Options.DashboardLayout.Split(',').Select(x => x.Split(':')[0] == name ? name + (card.Width > 450 ? ":2" : ":1") : x); try { await page.Shell.SaveDashboardAsync(string.Join(',', entries)); } catch (Exception ex) { page.Shell.ReportError(ex); } };
@@ -340,7 +340,7 @@ public sealed class AnalyticsView : UserControl
     /// Without calibration (PixelsPerCm zero or less) raw pixels are shown. Otherwise 100,000 cm
     /// and above show as km, and 100 cm and above as m.
     /// </summary>
-    private string Distance(double pixels) { var cm = page!.Shell.Settings.Options.PixelsPerCm; if (cm <= 0) return $"{pixels:N0} px"; var cm2 = pixels / cm; return cm2 >= 100000 ? $"{cm2/100000:F3} km" : cm2 >= 100 ? $"{cm2/100:F2} m" : $"{cm2:F1} cm"; }
+    private string Distance(double pixels) { var pixelsPerCm = page!.Shell.Settings.Options.PixelsPerCm; if (pixelsPerCm <= 0) return $"{pixels:N0} px"; var cm = pixels / pixelsPerCm; return cm >= 100000 ? $"{cm/100000:F3} km" : cm >= 100 ? $"{cm/100:F2} m" : $"{cm:F1} cm"; }
     /// <summary>
     /// Returns the largest milestone not above the count. The 0 in the list gives a match for any
     /// count from zero up. 25,000 presses gives 10,000.
