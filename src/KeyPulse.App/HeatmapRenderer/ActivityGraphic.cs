@@ -9,8 +9,8 @@ using System.Windows.Media;
 
 public sealed class ActivityGraphic : FrameworkElement
 {
-    public double[] Values { get; set; }
-    public string[] Labels { get; set; }
+    public double[]? Values { get; set; }
+    public string[]? Labels { get; set; }
     public ActivityTotals Totals { get; set; } = new();
     public UserOptions Options { get; set; } = new();
     public string Kind { get; set; } = "Keyboard";
@@ -90,7 +90,7 @@ public sealed class ActivityGraphic : FrameworkElement
             for (var i = 0; i < 12; i++) caps.Add(new(112 + i, "F" + (i + 1), 2 + i, 0));
         }
 
-        void row(double row, params (int vk, string name, double w)[] keys)
+        void AddRow(double row, params (int vk, string name, double w)[] keys)
         {
             double x = 0;
             foreach (var key in keys)
@@ -100,11 +100,11 @@ public sealed class ActivityGraphic : FrameworkElement
             }
         }
 
-        row(y, (192, "`", 1), (49, "1", 1), (50, "2", 1), (51, "3", 1), (52, "4", 1), (53, "5", 1), (54, "6", 1), (55, "7", 1), (56, "8", 1), (57, "9", 1), (48, "0", 1), (189, "−", 1), (187, "=", 1), (8, "Back", 2));
-        row(y + 1, (9, "Tab", 1.5), (81, "Q", 1), (87, "W", 1), (69, "E", 1), (82, "R", 1), (84, "T", 1), (89, "Y", 1), (85, "U", 1), (73, "I", 1), (79, "O", 1), (80, "P", 1), (219, "[", 1), (221, "]", 1), (220, "\\", 1.5));
-        row(y + 2, (20, "Caps", 1.75), (65, "A", 1), (83, "S", 1), (68, "D", 1), (70, "F", 1), (71, "G", 1), (72, "H", 1), (74, "J", 1), (75, "K", 1), (76, "L", 1), (186, ";", 1), (222, "'", 1), (13, "Enter", 2.25));
-        row(y + 3, (160, "Shift", 2.25), (90, "Z", 1), (88, "X", 1), (67, "C", 1), (86, "V", 1), (66, "B", 1), (78, "N", 1), (77, "M", 1), (188, ",", 1), (190, ".", 1), (191, "/", 1), (161, "Shift", 2.75));
-        row(y + 4, (162, "Ctrl", 1.25), (91, "Win", 1.25), (164, "Alt", 1.25), (32, "Space", 6.25), (165, "Alt", 1.25), (92, "Win", 1.25), (93, "Menu", 1.25), (163, "Ctrl", 1.25));
+        AddRow(y, (192, "`", 1), (49, "1", 1), (50, "2", 1), (51, "3", 1), (52, "4", 1), (53, "5", 1), (54, "6", 1), (55, "7", 1), (56, "8", 1), (57, "9", 1), (48, "0", 1), (189, "−", 1), (187, "=", 1), (8, "Back", 2));
+        AddRow(y + 1, (9, "Tab", 1.5), (81, "Q", 1), (87, "W", 1), (69, "E", 1), (82, "R", 1), (84, "T", 1), (89, "Y", 1), (85, "U", 1), (73, "I", 1), (79, "O", 1), (80, "P", 1), (219, "[", 1), (221, "]", 1), (220, "\\", 1.5));
+        AddRow(y + 2, (20, "Caps", 1.75), (65, "A", 1), (83, "S", 1), (68, "D", 1), (70, "F", 1), (71, "G", 1), (72, "H", 1), (74, "J", 1), (75, "K", 1), (76, "L", 1), (186, ";", 1), (222, "'", 1), (13, "Enter", 2.25));
+        AddRow(y + 3, (160, "Shift", 2.25), (90, "Z", 1), (88, "X", 1), (67, "C", 1), (86, "V", 1), (66, "B", 1), (78, "N", 1), (77, "M", 1), (188, ",", 1), (190, ".", 1), (191, "/", 1), (161, "Shift", 2.75));
+        AddRow(y + 4, (162, "Ctrl", 1.25), (91, "Win", 1.25), (164, "Alt", 1.25), (32, "Space", 6.25), (165, "Alt", 1.25), (92, "Win", 1.25), (93, "Menu", 1.25), (163, "Ctrl", 1.25));
         double gridWidth = 15;
         if (Layout == "75%")
         {
@@ -209,14 +209,14 @@ public sealed class ActivityGraphic : FrameworkElement
             {
                 // A negative filter sums all three buttons.
                 if (ButtonFilter >= 0 && ButtonFilter != b) continue;
-                for (var i = 0; i < 32 * 18; i++)
+                for (var i = 0; i < ActivityTotals.CellsPerButton; i++)
                 {
-                    var x = i % 32 * columns / 32;
-                    var y = i / 32 * rows / 18;
+                    var x = i % ActivityTotals.Columns * columns / ActivityTotals.Columns;
+                    var y = i / ActivityTotals.Columns * rows / ActivityTotals.Rows;
                     // Raw cells are 32 × 18 per button, stored button after button (576 each);
                     // this folds them into the coarser grid, e.g. raw column 20 of 32 lands in
                     // column 20 × 8 / 32 = 5 when there are 8 columns.
-                    grid[y * columns + x] += cells[b * 576 + i];
+                    grid[y * columns + x] += cells[b * ActivityTotals.CellsPerButton + i];
                 }
             }
             var gridMax = grid.DefaultIfEmpty().Max();
