@@ -23,8 +23,8 @@ static class FoundationSmoke
         using var bindingOutput = new StringWriter();
         using var bindingListener = new TextWriterTraceListener(bindingOutput);
         // Binding errors are collected into a string and checked near the end.
-        System.Diagnostics.PresentationTraceSources.DataBindingSource.Listeners.Add(bindingListener);
-        System.Diagnostics.PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Error;
+        PresentationTraceSources.DataBindingSource.Listeners.Add(bindingListener);
+        PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Error;
         try
         {
             // Waits for ApplicationIdle so that the first layout and bindings finish before
@@ -160,7 +160,7 @@ static class FoundationSmoke
         {
             // Runs before the using declarations dispose the listener, so no disposed listener
             // stays attached.
-            System.Diagnostics.PresentationTraceSources.DataBindingSource.Listeners.Remove(bindingListener);
+            PresentationTraceSources.DataBindingSource.Listeners.Remove(bindingListener);
         }
     }
 

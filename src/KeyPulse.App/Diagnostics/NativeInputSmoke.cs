@@ -28,8 +28,8 @@ static class NativeInputSmoke
     {
         var checks = new List<string>();
         var service = model.Activity;
-        var window = new System.Windows.Window { Title = "KeyPulse · controlled input verification", Width = 620, Height = 240, Owner = main, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner };
-        var box = new System.Windows.Controls.TextBox { Margin = new Thickness(20), TextWrapping = System.Windows.TextWrapping.Wrap };
+        var window = new Window { Title = "KeyPulse · controlled input verification", Width = 620, Height = 240, Owner = main, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var box = new System.Windows.Controls.TextBox { Margin = new Thickness(20), TextWrapping = TextWrapping.Wrap };
         var panel = new System.Windows.Controls.StackPanel();
         panel.Children.Add(new System.Windows.Controls.TextBlock { Text = "Controlled QA input only. Generated letters are discarded after verification.", Margin = new Thickness(20) });
         panel.Children.Add(box);
@@ -82,7 +82,7 @@ static class NativeInputSmoke
         finally { service.Configure(model.Settings); window.Close(); app.ExitApplication(); }
     }
 
-    static void SendKeys(System.Windows.Window window, ushort key, int count)
+    static void SendKeys(Window window, ushort key, int count)
     {
         // Refuses to send unless the QA window is in the foreground, so keystrokes cannot reach
         // another application.

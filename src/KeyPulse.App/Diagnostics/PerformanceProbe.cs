@@ -18,8 +18,7 @@ internal static class PerformanceProbe {
         window.Activate();
         await File.WriteAllTextAsync(Path.Combine(path, "profile-progress.txt"), "Warming up visible window");
         await Task.Delay(15000);
-        var modes = new[] { false, true };
-        foreach (bool minimized in modes) {
+        foreach (bool minimized in new[] { false, true }) {
             window.WindowState = minimized ? WindowState.Minimized : WindowState.Normal;
             // Let the state change settle before measuring.
             await Task.Delay(2000);

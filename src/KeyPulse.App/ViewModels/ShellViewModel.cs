@@ -62,7 +62,7 @@ public sealed class ShellViewModel : ObservableObject
             new("\uE765", "Keyboard", new AnalyticsPageModel("Keyboard", this)),
             new("\uE962", "Mouse", new AnalyticsPageModel("Mouse", this)),
             new("\uE80A", "Heatmaps", new AnalyticsPageModel("Heatmaps", this)),
-new("\uE7FC", "Input Arcade", new ArcadePageModel(this)),
+            new("\uE7FC", "Input Arcade", new ArcadePageModel(this)),
             new("\uE81C", "History", new AnalyticsPageModel("History", this)),
             new("\uE734", "Records", new AnalyticsPageModel("Records", this)),
             new("\uE713", "Settings", Preferences)

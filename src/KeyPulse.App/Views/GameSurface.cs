@@ -47,7 +47,7 @@ public sealed class GameSurface : FrameworkElement
         dc.PushTransform(new ScaleTransform(Scale, Scale));
         Brush targetFill;
         // An unparsable Color falls back to Aquamarine instead of throwing during render.
-        try { targetFill = (Brush)new System.Windows.Media.BrushConverter().ConvertFromString(Color)!; }
+        try { targetFill = (Brush)new BrushConverter().ConvertFromString(Color)!; }
         catch { targetFill = Brushes.Aquamarine; }
         if (Aim is not null)
         {
