@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using KeyPulse.Core.Statistics;
 using KeyPulse.Infrastructure.DataStorage;
@@ -24,6 +25,23 @@ public sealed class StatisticsExportTests
         Assert.Equal("2026-07-08,\"a\"\"b\",3,2,1,0,0,1.5,0,0,30", lines[1]);
         Assert.Equal("2026-07-09,\"'=SUM(A1)\",4,0,0,0,0,0,0,0,0", lines[2]);
         Assert.Equal("", lines[3]);
+    }
+
+    [Fact]
+    public void CsvWritesGregorianDaysUnderAnotherCalendar()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            var csv = StatisticsExport.Csv([new("one", Day, "Default", 1, new ActivityTotals { Keys = 1 })]);
+
+            Assert.StartsWith("2026-07-08,", csv.Split("\r\n")[1]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public static class StatisticsExport
         foreach(var g in snapshots.GroupBy(x=>(x.Day,x.Profile)).OrderBy(x=>x.Key.Day))
         {
             var t=new ActivityTotals();foreach(var x in g)t.Add(x.Totals);
-            b.Append(g.Key.Day.ToString("yyyy-MM-dd")).Append(',').Append(Escape(g.Key.Profile)).Append(',');
+            b.Append(g.Key.Day.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture)).Append(',').Append(Escape(g.Key.Profile)).Append(',');
             b.AppendJoin(',',new[]{t.Keys,t.Left,t.Right,t.Middle,t.DoubleClicks,t.Pixels,t.Scroll,t.ActiveSeconds,t.IdleSeconds}.Select(x=>x.ToString("R",CultureInfo.InvariantCulture)));
             b.Append("\r\n");
         }
